@@ -93,7 +93,7 @@ internal sealed class DirectAdminApiClient : IDirectAdminApi
                 PackageName: r.Field("package"),
                 Suspended: r.Field("suspended") == "yes",
                 IpAddress: r.Field("ip"),
-                Figures: ReadFigures(r)),
+                Limits: ReadFigures(r)),
             ct);
     }
 
@@ -220,7 +220,7 @@ internal sealed class DirectAdminApiClient : IDirectAdminApi
     /// <inheritdoc />
     public Task<DirectAdminResult<string>> CreateLoginUrlAsync(
         string username,
-        string targetPath,
+        string? targetPath,
         CancellationToken ct)
     {
         // 24 random bytes become 48 lowercase hex characters. The key goes out twice (key and
