@@ -84,6 +84,7 @@ public sealed class DirectAdminStandIn
                 args[pair.Key] = pair.Value.ToString();
         }
 
+        // Answers are copies of the state, since they are written out after the lock is left.
         lock (_state)
         {
             var actor = SignIn(request.Headers.Authorization.ToString(), out var admin);
@@ -153,10 +154,10 @@ public sealed class DirectAdminStandIn
             case "CMD_API_SHOW_USERS":
             case "CMD_API_SHOW_RESELLERS":
                 var resellers = command == "CMD_API_SHOW_RESELLERS";
-                return Results.Json(_state.Accounts.Where(a => a.Reseller == resellers).Select(a => a.Username));
+                return Results.Json(_state.Accounts.Where(a => a.Reseller == resellers).Select(a => a.Username).ToList());
             case "CMD_API_PACKAGES_USER":
                 if (!args.TryGetValue("package", out var packageName))
-                    return Results.Json(_state.Packages.Keys);
+                    return Results.Json(_state.Packages.Keys.ToList());
 
                 return _state.Packages.TryGetValue(packageName, out var limits)
                     ? Ok(new(limits))
