@@ -102,11 +102,11 @@ public sealed class DirectAdminProvisioningProvider : ProvisioningProviderBase,
     public Task<PanelAccountNamesCheck> CheckAccountNamesAsync(PanelAccountNamesContext context, CancellationToken ct)
     {
         // A name that was not proposed counts as valid. Only names actually given are checked.
-        var username = context.Username == null || DirectAdminUsernames.IsValid(context.Username);
-        var domain = context.DomainName == null || DirectAdminDomains.IsValid(context.DomainName);
+        var usernameValid = context.Username == null || DirectAdminUsernames.IsValid(context.Username);
+        var domainValid = context.DomainName == null || DirectAdminDomains.IsValid(context.DomainName);
 
         // The check is local and sends nothing to the panel.
-        return Task.FromResult(new PanelAccountNamesCheck(username, domain));
+        return Task.FromResult(new PanelAccountNamesCheck(usernameValid, domainValid));
     }
 
     /// <summary>Creates the account as a user or as a reseller, with its package and its resources.</summary>
@@ -314,7 +314,7 @@ public sealed class DirectAdminProvisioningProvider : ProvisioningProviderBase,
     /// <inheritdoc />
     public Task<PanelUsageResult> GetUsageAsync(PanelAccountContext context, CancellationToken ct)
         => OnAccountAsync(context.Server, context.Service, PanelUsageResult.Refused, PanelUsageResult.NotFound(),
-            async (api, username, limits) =>
+            async (api, username, user) =>
             {
                 // The account's usage and its limits are two reads of one account, taken together.
                 var figures = await api.GetUsageAsync(username, ct);
@@ -326,13 +326,13 @@ public sealed class DirectAdminProvisioningProvider : ProvisioningProviderBase,
                 // figures need a new request. The time stamp comes from the injected clock, so a
                 // test can fix it.
                 return PanelUsageResult.Read(new PanelUsage(
-                    figures.Value.DiskBytes, limits.Limits.DiskBytes,
-                    figures.Value.BandwidthBytes, limits.Limits.BandwidthBytes,
+                    figures.Value.DiskBytes, user.Limits.DiskBytes,
+                    figures.Value.BandwidthBytes, user.Limits.BandwidthBytes,
                     _time.GetUtcNow())
                 {
-                    MailboxesUsed = figures.Value.Mailboxes, MailboxesLimit = limits.Limits.Mailboxes,
-                    DatabasesUsed = figures.Value.Databases, DatabasesLimit = limits.Limits.Databases,
-                    DomainsUsed = figures.Value.Domains, DomainsLimit = limits.Limits.Domains
+                    MailboxesUsed = figures.Value.Mailboxes, MailboxesLimit = user.Limits.Mailboxes,
+                    DatabasesUsed = figures.Value.Databases, DatabasesLimit = user.Limits.Databases,
+                    DomainsUsed = figures.Value.Domains, DomainsLimit = user.Limits.Domains
                 });
             }, ct);
 
@@ -471,17 +471,17 @@ public sealed class DirectAdminProvisioningProvider : ProvisioningProviderBase,
         foreach (var username in page)
         {
             // An account removed between the two reads is skipped.
-            var user = await LocateAsync(api, username, ct);
+            var lookup = await LocateAsync(api, username, ct);
 
             // A skipped name leaves the page shorter than AccountsPerPage while the cursor still
             // points past it.
-            if (user.Presence == DirectAdminAccountPresence.Absent)
+            if (lookup.Presence == DirectAdminAccountPresence.Absent)
                 continue;
 
             // Any lookup that is neither present nor absent refuses the whole page, so a caller
             // never gets a page with a gap it cannot see.
-            if (user.User is not { } account)
-                return PanelAccountListResult.Refused(user.Reason ?? PanelRefusalReason.ServerError);
+            if (lookup.User is not { } account)
+                return PanelAccountListResult.Refused(lookup.Reason ?? PanelRefusalReason.ServerError);
 
             // Only two states are reported, so any account that is not suspended is listed as
             // active.
