@@ -1,6 +1,6 @@
 using System.Net.Http.Headers;
-using global::Hostpanel.Sdk.Plugins.Enums;
-using global::Hostpanel.Sdk.Plugins.Http;
+using Hostpanel.Sdk.Plugins.Enums;
+using Hostpanel.Sdk.Plugins.Http;
 using Renrelia.Hostpanel.Plugins.DirectAdmin.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.DirectAdmin.Domain;
 using Renrelia.Hostpanel.Plugins.DirectAdmin.Infrastructure.Configuration;
@@ -130,7 +130,7 @@ internal sealed class DirectAdminApiClient : IDirectAdminApi
     {
         // A reseller always gets ip=assign. An ordinary user gets the supplied address, or assign
         // when none is given.
-        var endpointPath = user.IsReseller ? "CMD_API_ACCOUNT_RESELLER" : "CMD_API_ACCOUNT_USER";
+        var command = user.IsReseller ? "CMD_API_ACCOUNT_RESELLER" : "CMD_API_ACCOUNT_USER";
 
         // The last list (username, email, password, domain, package) is handed to Classify as the
         // caller-supplied inputs when the panel refuses. The password is sent twice as passwd and
@@ -138,7 +138,7 @@ internal sealed class DirectAdminApiClient : IDirectAdminApi
         return CommandAsync(
             new DirectAdminCall(
                 HttpMethod.Post,
-                endpointPath,
+                command,
                 [
                     Pair("action", "create"),
                     Pair("add", "Submit"),
